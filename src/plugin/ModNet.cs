@@ -51,6 +51,7 @@ namespace ModNet
             TestTools = Config.Bind("Debug", "TestTools", false,
                 "Show the Ping and Payload size test buttons on this card.");
 
+            new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
             Session.Install();
             if (Chainloader.PluginInfos.ContainsKey("com.belretec.modsmenu")) MenuCard.Register();
 

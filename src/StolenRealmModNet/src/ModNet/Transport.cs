@@ -29,7 +29,7 @@ namespace ModNet
             new Dictionary<string, List<Action<NetMessage>>>(StringComparer.Ordinal);
         private static readonly HashSet<string> Warned = new HashSet<string>();
 
-        private static bool _sending;
+        internal static bool _sending;
         private static int _receiving;
         internal static int Sent, Received;
 
@@ -175,7 +175,7 @@ namespace ModNet
             if (triggerName == null || !triggerName.StartsWith(Transport.Prefix, StringComparison.Ordinal)) return true;
             try { Transport.Receive(character, triggerName); }
             catch (Exception ex) { Plugin.ModLog.LogError($"ModNet: receive failed: {ex}"); }
-            return false;  // never a real animation event
+            return Transport._sending;  // our own send goes out; a received one never plays as an animation
         }
     }
 }

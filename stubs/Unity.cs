@@ -1,0 +1,95 @@
+// Stand-in for the Unity engine: game objects whose components get Awake at once and Update each
+// frame, coroutines stepped once a frame, and real-time clocks. PlayerLoop.Step runs one frame.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+
+    public class Object
+    {
+        public HideFlags hideFlags { get; set; }
+
+        // There are no scene loads here, so everything already outlives them.
+        public static void DontDestroyOnLoad(Object target) { }
+    }
+
+    public class GameObject : Object
+    {
+        public string name;
+        public GameObject(string name) { this.name = name; }
+
+        public T AddComponent<T>() where T : MonoBehaviour => (T)AddComponent(typeof(T));
+
+        public MonoBehaviour AddComponent(Type type)
+        {
+            var c = (MonoBehaviour)Activator.CreateInstance(type, true);
+            c.gameObject = this;
+            Call(c, "Awake");
+            MonoBehaviour.Live.Add(c);
+            return c;
+        }
+
+        // Calls the component's own Awake or Update, private ones and base classes' included.
+        internal static void Call(MonoBehaviour c, string message)
+        {
+            for (Type t = c.GetType(); t != null; t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
+                if (m != null) { m.Invoke(c, null); return; }
+            }
+        }
+    }
+
+    public class MonoBehaviour : Object
+    {
+        internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
+        internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
+        public GameObject gameObject { get; internal set; }
+
+        // Runs the routine up to its first yield now; PlayerLoop.Step resumes it once a frame.
+        public void StartCoroutine(IEnumerator routine)
+        {
+            if (Resume(routine)) Routines.Add(routine);
+        }
+
+        internal static bool Resume(IEnumerator routine)
+        {
+            try { return routine.MoveNext(); }
+            catch (Exception e) { Console.WriteLine("[Error  :Unity] coroutine failed: " + e); return false; }
+        }
+    }
+
+    public class WaitForEndOfFrame { }
+
+    public static class PlayerLoop
+    {
+        // One frame: every component's Update, then every coroutine resumed once (any yield waits a frame).
+        public static void Step()
+        {
+            foreach (var c in MonoBehaviour.Live.ToArray())
+            {
+                try { GameObject.Call(c, "Update"); }
+                catch (TargetInvocationException e) { Console.WriteLine("[Error  :Unity] " + e.InnerException); }
+                foreach (var r in c.Routines.ToArray())
+                    if (!MonoBehaviour.Resume(r)) c.Routines.Remove(r);
+            }
+        }
+    }
+
+    public static class Time
+    {
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        public static float time => (float)Clock.Elapsed.TotalSeconds;
+        public static float unscaledTime => time;
+    }
+
+    public static class Mathf
+    {
+        public static float Min(float a, float b) => a < b ? a : b;
+    }
+}
