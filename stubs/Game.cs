@@ -156,6 +156,7 @@ public class NetworkingManager : MonoBehaviour
     private void Open()
     {
         _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _lastId = 1;
         NetworkManager = new NetworkManager { Root = new Root() };
         SessionGeneration++;
     }

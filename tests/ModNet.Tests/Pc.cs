@@ -78,6 +78,14 @@ namespace ModNet.Tests
             _process.BeginOutputReadLine();
         }
 
+        // A PC that joins the lobby as soon as it has started.
+        public static Child Joining(ulong lobby, params string[] args)
+        {
+            var c = new Child(args);
+            c.Run("join " + lobby);
+            return c;
+        }
+
         public string Log { get { lock (_out) return _out.ToString(); } }
         public void Run(string command) => _process.StandardInput.WriteLine(command);
 
