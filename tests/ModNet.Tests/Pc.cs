@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -84,6 +85,15 @@ namespace ModNet.Tests
             var c = new Child(args);
             c.Run("join " + lobby);
             return c;
+        }
+
+        // Hosts a game; returns the lobby id it prints.
+        public ulong Host()
+        {
+            Run("host");
+            Match m = null;
+            Assert.True(Pc.Until(() => (m = Regex.Match(Log, @"Lobby: (\d+)")).Success));
+            return ulong.Parse(m.Groups[1].Value);
         }
 
         public string Log { get { lock (_out) return _out.ToString(); } }
