@@ -20,15 +20,13 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        public string name;
-        public GameObject(string name) { this.name = name; }
+        public GameObject(string name) { }
 
         public T AddComponent<T>() where T : MonoBehaviour => (T)AddComponent(typeof(T));
 
         public MonoBehaviour AddComponent(Type type)
         {
             var c = (MonoBehaviour)Activator.CreateInstance(type, true);
-            c.gameObject = this;
             Call(c, "Awake");
             MonoBehaviour.Live.Add(c);
             return c;
@@ -49,7 +47,6 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
-        public GameObject gameObject { get; internal set; }
 
         // Runs the routine up to its first yield now; PlayerLoop.Step resumes it once a frame.
         public void StartCoroutine(IEnumerator routine)

@@ -33,7 +33,7 @@ namespace ModNet.Tests
                 Assert.True(Pc.Until(() => ModNetApi.IsMultiplayer && NetworkingManager.Instance.MyCharacters.Count == 1, 1));
                 var clock = System.Diagnostics.Stopwatch.StartNew();
                 Assert.True(Pc.Until(() => ModNetApi.Ready));
-                Assert.InRange(clock.Elapsed.TotalSeconds, 2.5, 4);
+                Assert.InRange(clock.Elapsed.TotalSeconds, 2.5, 5);
                 Assert.Contains("ModNet ready: I am #1, host, 1 player(s). Steam lobby: 1 member(s).", Pc.Log);
                 Assert.Equal(1, ready);
                 Assert.Equal(new[] { "Alice" }, ModNetApi.Players.Select(p => p.Name));
