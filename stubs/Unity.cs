@@ -27,19 +27,21 @@ namespace UnityEngine
         public MonoBehaviour AddComponent(Type type)
         {
             var c = (MonoBehaviour)Activator.CreateInstance(type, true);
-            Call(c, "Awake");
+            Find(type, "Awake")?.Invoke(c, null);
+            c.UpdateMethod = Find(type, "Update");
             MonoBehaviour.Live.Add(c);
             return c;
         }
 
-        // Calls the component's own Awake or Update, private ones and base classes' included.
-        internal static void Call(MonoBehaviour c, string message)
+        // The component's own Awake or Update, private ones and base classes' included.
+        private static MethodInfo Find(Type type, string message)
         {
-            for (Type t = c.GetType(); t != null; t = t.BaseType)
+            for (Type t = type; t != null; t = t.BaseType)
             {
                 MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-                if (m != null) { m.Invoke(c, null); return; }
+                if (m != null) return m;
             }
+            return null;
         }
     }
 
@@ -47,6 +49,7 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
+        internal MethodInfo UpdateMethod;
 
         // Runs the routine up to its first yield now; PlayerLoop.Step resumes it once a frame.
         public void StartCoroutine(IEnumerator routine)
@@ -70,7 +73,7 @@ namespace UnityEngine
         {
             foreach (var c in MonoBehaviour.Live.ToArray())
             {
-                try { GameObject.Call(c, "Update"); }
+                try { c.UpdateMethod?.Invoke(c, null); }
                 catch (TargetInvocationException e) { Console.WriteLine("[Error  :Unity] " + e.InnerException); }
                 foreach (var r in c.Routines.ToArray())
                     if (!MonoBehaviour.Resume(r)) c.Routines.Remove(r);
