@@ -45,7 +45,7 @@ namespace ModNet
             // Both mine and theirs, in case one is missing.
             var shown = new List<string>();
             foreach (string g in p.Mods.Keys.Concat(p.IsMe ? Enumerable.Empty<string>() : mine.Keys)
-                                            .Where(g => g.StartsWith("com.belretec.") && g != "com.belretec.modnet")
+                                            .Where(g => g.StartsWith("com.belretec.") && g != Plugin.PluginGuid)
                                             .Distinct().OrderBy(DisplayName))
             {
                 bool has = p.Mods.TryGetValue(g, out string v);

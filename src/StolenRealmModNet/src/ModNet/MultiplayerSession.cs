@@ -225,7 +225,7 @@ namespace ModNet
             int len = head.Length;
             foreach (string m in mods)
             {
-                if (len + m.Length + 1 > 1000) break;   // keep room for the separator
+                if (len + m.Length + 1 > ModNetApi.MaxPayload) break;   // keep room for the separator
                 pieces.Add(m);
                 len += m.Length + 1;
             }

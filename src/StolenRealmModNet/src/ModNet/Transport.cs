@@ -17,9 +17,9 @@ namespace ModNet
         /// <summary>
         /// Marks the payload as ours, with this build's protocol version (1). Checked again on receipt.
         /// </summary>
-        internal static readonly string Marker = Prefix + 1 + "|";
+        internal static readonly string Marker = Prefix + ModNetApi.Protocol + "|";
 
-        private const int MaxPayload = 1000;
+        private const int MaxPayload = ModNetApi.MaxPayload;
         private const float PerSecond = 10f;
         private const float BurstSize = 20f;  // a short burst is allowed, then the rate applies
         private static float _tokens = BurstSize;
