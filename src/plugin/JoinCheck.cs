@@ -51,7 +51,7 @@ namespace ModNet
             _nextAdvert = Time.unscaledTime + 1f;
 
             SteamManager steam = SteamManager.instance;
-            Lobby? lobby = steam != null ? steam.CurrentLobby : (Lobby?)null;
+            Lobby? lobby = steam != null ? steam.CurrentLobby : null;
             var menu = NetworkingManager.Instance;
             if (!lobby.HasValue || menu == null || !menu.IsServer || !SteamClient.IsValid) { _lobbyId = 0; return; }
             Lobby l = lobby.Value;
@@ -91,7 +91,7 @@ namespace ModNet
                 string problem = null;
                 try
                 {
-                    problem = Check(lobby.GetData(JoinCheck.LobbyKey));
+                    problem = Check(lobby.GetData(LobbyKey));
                     _warningLobby = lobby.Id.Value;
                 }
                 catch (Exception e) { Plugin.ModLog.LogError($"ModNet join check failed, joining anyway: {e}"); }
@@ -146,7 +146,7 @@ namespace ModNet
             if (_pendingWarning == null) return;
             string m = _pendingWarning; _pendingWarning = null;
             SteamManager steam = SteamManager.instance;
-            Lobby? lobby = steam != null ? steam.CurrentLobby : (Lobby?)null;
+            Lobby? lobby = steam != null ? steam.CurrentLobby : null;
             if (!lobby.HasValue || lobby.Value.Id.Value != _warningLobby) return;
             Plugin.ModLog.LogWarning($"ModNet: {m.Replace("\n", " ")}");
             var cw = ConfirmWindow.Instance;

@@ -181,8 +181,7 @@ namespace ModNet
             var present = new HashSet<int>();
             foreach (int owner in names.Keys.ToList())
             {
-                bool isActive;
-                if (active != null && active.TryGetValue(owner, out isActive) && !isActive) continue;
+                if (active != null && active.TryGetValue(owner, out bool isActive) && !isActive) continue;
                 present.Add(owner);
                 var t = Get(owner);
                 t.Connected = true;

@@ -62,7 +62,7 @@ namespace ModNet
             while (Deferred.Count > 0)
             {
                 var d = Deferred.Dequeue();
-                if (d.Subject == null || (d.Subject != null && Session.IsMine(d.Subject)))
+                if (d.Subject == null || Session.IsMine(d.Subject))
                     SendNow(d.Channel, d.Payload, d.Subject, d.Unlimited, true);
             }
         }
