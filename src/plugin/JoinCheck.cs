@@ -52,8 +52,8 @@ namespace ModNet
 
             SteamManager steam = SteamManager.instance;
             Lobby? lobby = steam != null ? steam.CurrentLobby : null;
-            var menu = NetworkingManager.Instance;
-            if (!lobby.HasValue || menu == null || !menu.IsServer || !SteamClient.IsValid) { _lobbyId = 0; return; }
+            var nm = NetworkingManager.Instance;
+            if (!lobby.HasValue || nm == null || !nm.IsServer || !SteamClient.IsValid) { _lobbyId = 0; return; }
             Lobby l = lobby.Value;
             if (l.Id.Value != _lobbyId) { _lobbyId = l.Id.Value; _written = null; }
             if (!l.IsOwnedBy(SteamClient.SteamId)) return;  // the owner publishes

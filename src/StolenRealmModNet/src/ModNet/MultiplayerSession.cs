@@ -185,7 +185,7 @@ namespace ModNet
                 present.Add(owner);
                 var t = Get(owner);
                 t.Connected = true;
-                if (names.TryGetValue(owner, out var nm) && !string.IsNullOrEmpty(nm)) t.Info.Name = nm;
+                if (names.TryGetValue(owner, out var name) && !string.IsNullOrEmpty(name)) t.Info.Name = name;
             }
             foreach (var t in ById.Values.Where(t => t.Connected && !present.Contains(t.Info.OwnerId)).ToList())
             {
